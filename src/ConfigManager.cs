@@ -21,6 +21,8 @@ public class Config
     public bool Mix { get; set; }                // crossfade automático
     public string SpId { get; set; }             // Spotify client id
     public string SpSecret { get; set; }         // Spotify client secret
+    public string SpAuthUrl { get; set; }        // endpoint del token de Spotify
+    public string SpApiUrl { get; set; }         // raíz de la Web API de Spotify
     public int WindowW { get; set; }
     public int WindowH { get; set; }
     public int DeviceIdx { get; set; }           // indice del dispositivo de salida (-1 = por defecto sistema)
@@ -40,6 +42,8 @@ public class Config
         for (int i = 0; i < 10; i++) Eq.Add(0);
         WindowW = 1180; WindowH = 780;
         DeviceIdx = -1;
+        SpAuthUrl = "https://accounts.spotify.com/api/token";
+        SpApiUrl = "https://api.spotify.com/v1";
     }
 }
 

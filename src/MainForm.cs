@@ -105,7 +105,6 @@ public class MainForm : Form
         BuildUI();
         UpdateTransportUI();
         LoadLists();
-        SelectPlaylist(_cfg.CurrentPlaylist ?? "ALL");
         ApplyEqEngine();
 
         // Restaurar última posición
@@ -124,6 +123,7 @@ public class MainForm : Form
             }
             catch { }
         }
+        SelectPlaylist(_cfg.CurrentPlaylist ?? "ALL");
 
         // Tamaño y posición de la ventana
         int w = _cfg.WindowW > 400 ? _cfg.WindowW : 980;
@@ -278,8 +278,8 @@ public class MainForm : Form
         UpdateVolumeLabel();
 
         pnlPlayer.Controls.Add(tlpMain);
-        pnlBottom.Controls.Add(_viz);
         pnlBottom.Controls.Add(pnlPlayer);
+        pnlBottom.Controls.Add(_viz);
 
         // Panel EQ
         _pnlEq = new Panel { Dock = DockStyle.Bottom, BackColor = Color.FromArgb(0x1B, 0x1B, 0x1B), Height = 108, Visible = false };
@@ -815,7 +815,7 @@ public class MainForm : Form
     string SpotifyToken()
     {
         SetTls();
-        var req = (HttpWebRequest)WebRequest.Create("https://accounts.spotify.com/api/token");
+        var req = (HttpWebRequest)WebRequest.Create(_cfg.SpAuthUrl);
         req.Method = "POST";
         req.ContentType = "application/x-www-form-urlencoded";
         string basic = Convert.ToBase64String(Encoding.ASCII.GetBytes(_spId + ":" + _spSecret));
@@ -839,7 +839,7 @@ public class MainForm : Form
         var all = new List<SpItem>();
         try
         {
-            string json0 = HttpJson("https://api.spotify.com/v1/playlists/" + id, token);
+            string json0 = HttpJson(_cfg.SpApiUrl + "/playlists/" + id, token);
             var js = new JavaScriptSerializer();
             var simpl = js.Deserialize<SpSimplPlaylist>(json0);
             if (simpl != null) playName = simpl.name;
@@ -848,7 +848,7 @@ public class MainForm : Form
         int offset = 0;
         for (int page = 0; page < 12; page++)
         {
-            string json = HttpJson("https://api.spotify.com/v1/playlists/" + id + "/tracks?limit=100&offset=" + offset, token);
+            string json = HttpJson(_cfg.SpApiUrl + "/playlists/" + id + "/tracks?limit=100&offset=" + offset, token);
             var js = new JavaScriptSerializer();
             var res = js.Deserialize<SpTracks>(json);
             if (res == null || res.items == null || res.items.Count == 0) break;
