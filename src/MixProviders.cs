@@ -56,7 +56,6 @@ public class EqProvider : ISampleProvider {
             for (int c = 0; c < _ch; c++) _filters[b, c] = BiQuadFilter.PeakingEQ(_rate, Freqs[b], Q, 0);
     }
     public void SetBand(int band, float db) {
-        if (band < 0 || band >= 10) return;
         lock (_filters) {
             _gains[band] = db;
             for (int c = 0; c < _ch; c++) _filters[band, c].SetPeakingEq(_rate, Freqs[band], Q, db);
