@@ -53,7 +53,7 @@ public static class Analyzer
             res.Bpm = EstimateBpm(frames, fps);
             FindOutro(frames, fps, res);
         }
-        catch { res.Bpm = 0; }
+        catch { }                           // archivo ilegible: Bpm 0
         return res;
     }
 

@@ -12,24 +12,16 @@ using Xunit;
 // Veyra.exe arrancado como proceso propio, y la importación de Spotify contra su stand-in local
 public class ProcessTests
 {
-    static string RunVeyra(string home, params string[] args)
+    static void RunVeyra(object cfg, params string[] args)
     {
         var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(H.ExeDir, "Veyra.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardError = true };
-        psi.EnvironmentVariables["XDG_CONFIG_HOME"] = home;
+        psi.EnvironmentVariables["XDG_CONFIG_HOME"] = H.ConfigHome;
+        H.WriteConfig(cfg);
         using (var p = Process.Start(psi))
         {
-            string err = p.StandardError.ReadToEnd();
+            p.StandardError.ReadToEnd();
             Assert.True(p.WaitForExit(60000), "Veyra.exe no terminó");
-            return err;
         }
-    }
-
-    static string Home(string name, object cfg)
-    {
-        string home = Path.Combine(H.Dir, name);
-        Directory.CreateDirectory(Path.Combine(home, "MiMusica"));
-        File.WriteAllText(Path.Combine(home, "MiMusica", "config.json"), new JavaScriptSerializer().Serialize(cfg));
-        return home;
     }
 
     [Fact]
@@ -38,7 +30,7 @@ public class ProcessTests
         string[] songs = { H.Wav("cli/A - Uno.wav", 4, H.Tone(440)), H.Wav("cli/B - Dos.wav", 4, H.Tone(550)) };
         string log = Path.Combine(H.ExeDir, "clitest.txt");
         File.Delete(log);
-        RunVeyra(Home("cli-home", new { Library = songs }), "--cli", "devs|play|w1000|pause");
+        RunVeyra(new { Library = songs }, "--cli", "devs|play|w1000|pause");
         var lines = File.ReadAllLines(log);
         Assert.StartsWith("START view=2", lines[0]);
         Assert.Contains("DEV 0: Altavoces (Veyra stand-in)", lines);
@@ -54,7 +46,7 @@ public class ProcessTests
     {
         string shot = Path.Combine(H.Dir, "shot.png"), layout = Path.Combine(H.ExeDir, "layout.txt");
         File.Delete(layout);
-        RunVeyra(Home("shot-home", new { Library = new string[0] }), "--layout", "--shot", shot);
+        RunVeyra(new { Library = new string[0] }, "--layout", "--shot", shot);
         Assert.StartsWith("FORM|", File.ReadAllLines(layout)[0]);
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(shot).Take(4));
     }
