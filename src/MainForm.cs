@@ -123,7 +123,6 @@ public class MainForm : Form
             }
             catch { }
         }
-        SelectPlaylist(_cfg.CurrentPlaylist ?? "ALL");
 
         // Tamaño y posición de la ventana
         int w = _cfg.WindowW > 400 ? _cfg.WindowW : 980;
@@ -143,6 +142,7 @@ public class MainForm : Form
             Location = new Point(waPri.Left + Math.Max(0, (waPri.Width - Width) / 2), waPri.Top + Math.Max(0, (waPri.Height - Height) / 2));
         }
         catch { }
+        SelectPlaylist(_cfg.CurrentPlaylist ?? "ALL");
 
         _tmrUI = new Timer();
         _tmrUI.Interval = 200;
@@ -1280,7 +1280,7 @@ public class MainForm : Form
                 }
             }
 
-            if (!_mix && (dur - pos) < 0.4 && !_endedHandled)
+            if ((!_mix || _loop == "one") && (dur - pos) < 0.4 && !_endedHandled)
             {
                 _endedHandled = true;
                 if (_loop == "one") { _engine.Seek(0); _engine.Play(); _endedHandled = false; }

@@ -169,6 +169,8 @@ public class FormTests
                 H.Btn(f, "⏭").PerformClick();
                 Assert.NotEqual(cur, e.MainPath);
             }
+            H.Answer(() => H.Get<RoundButton>(f, "_btnMix").PerformClick());   // mezcla con loop one
+            end(e.MainPath);
         });
     }
 
@@ -225,6 +227,7 @@ public class FormTests
             H.Call(list, "OnDoubleClick", EventArgs.Empty);
             e.Seek(4);
             e.Pause();
+            f.Size = new System.Drawing.Size(1000, 700);
         });
         File.Delete(s[0]);
         Run(null, (f, e) =>
@@ -239,6 +242,7 @@ public class FormTests
             Assert.Equal(-5f, H.Get<Dictionary<int, float>>(e, "_bandCache")[2]);
             Assert.Equal(s[2], e.MainPath);
             Assert.InRange(e.PositionSec, 3.9, 4.6);
+            Assert.Equal(new System.Drawing.Size(1000, 700), f.Size);
         });
     }
 
