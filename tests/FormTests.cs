@@ -241,7 +241,7 @@ public class FormTests
             Assert.Equal(-5, H.Get<TrackBar[]>(f, "_tbEq")[2].Value);
             Assert.Equal(-5f, H.Get<Dictionary<int, float>>(e, "_bandCache")[2]);
             Assert.Equal(s[2], e.MainPath);
-            Assert.InRange(e.PositionSec, 3.9, 4.6);
+            Assert.InRange(e.PositionSec, 3.9, 6.0);   // al restaurar sigue sonando mientras se abre la ventana
             Assert.Equal(new System.Drawing.Size(1000, 700), f.Size);
         });
     }
