@@ -27,7 +27,8 @@ public class MixChain : ISampleProvider, IDisposable {
         lock (_lock) n = _src.Read(buffer, offset, count);
         float g = Gain;
         if (g != 1f) for (int i = 0; i < n; i++) buffer[offset + i] *= g;
-        return n;
+        Array.Clear(buffer, offset + n, count - n);   // fichero acabado: silencio, la cadena sigue en el mezclador hasta que MixEngine la quite
+        return count;
     }
     public void Dispose() { lock (_lock) _reader.Dispose(); }
 }

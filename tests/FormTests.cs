@@ -154,9 +154,16 @@ public class FormTests
             e.Seek(e.DurationSec - 0.5);
             H.Until(() => !e.Playing, "pausa al final");
             Assert.Equal(s[2], e.MainPath);
+            var play = H.Get<RoundButton>(f, "_btnPlay");
+            play.PerformClick();                     // se lee el fichero hasta el final
+            H.Until(() => !e.Playing && e.PositionSec >= e.DurationSec, "pausa con el fichero leído");
+            e.Seek(1);
+            play.PerformClick();
+            H.Until(() => e.PositionSec > 1.2, "vuelve a sonar");
+            H.Until(() => !e.Playing, "pausa al final otra vez");
             var loop = H.Get<RoundButton>(f, "_btnLoop");
             loop.PerformClick();                     // all
-            H.Get<RoundButton>(f, "_btnPlay").PerformClick();
+            play.PerformClick();
             end(s[0]);
             end(s[1]);
             loop.PerformClick();                     // one
