@@ -536,8 +536,7 @@ public class MainForm : Form
             it.ForeColor = Color.White;
             it.Click += (s2, e2) =>
             {
-                _deviceNumber = idx; _cfg.DeviceIdx = idx;
-                if (idx >= 0) { try { _engine.SetOutputDevice(idx); } catch { } }
+                try { _engine.SetOutputDevice(idx); _deviceNumber = idx; _cfg.DeviceIdx = idx; } catch { }
                 SaveConfig(); UpdateTransportUI();
             };
             cm.Items.Add(it);

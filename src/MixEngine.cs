@@ -91,15 +91,16 @@ public class MixEngine : IDisposable {
     public void SetOutputDevice(int deviceNumber) {
         lock (_sync) {
             if (_wave == null) return;
-            bool wasPlaying = false;
-            try { wasPlaying = _wave.PlaybackState == PlaybackState.Playing; } catch {}
-            try { _wave.Stop(); } catch {}
-            try { _wave.Dispose(); } catch {}
             WaveOutEvent w = new WaveOutEvent();
             // -1 en el config significa "por defecto del sistema"
             if (deviceNumber >= 0) w.DeviceNumber = deviceNumber;
             w.DesiredLatency = 300; w.NumberOfBuffers = 2;
-            w.Init(new SampleToWaveProvider16(_vb));
+            // si el dispositivo no se abre, la salida actual sigue sonando
+            try { w.Init(new SampleToWaveProvider16(_vb)); } catch { w.Dispose(); throw; }
+            bool wasPlaying = false;
+            try { wasPlaying = _wave.PlaybackState == PlaybackState.Playing; } catch {}
+            try { _wave.Stop(); } catch {}
+            try { _wave.Dispose(); } catch {}
             _wave = w;
             if (_vb != null) _vb.Volume = _volCache;
             if (wasPlaying) { try { w.Play(); } catch {} }

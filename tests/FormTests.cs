@@ -205,17 +205,39 @@ public class FormTests
     [Fact]
     public void OutputDeviceIsPickedSavedAndReopened()
     {
-        Run(new { Library = Songs("dev", 2, "D - Uno") }, (f, e) =>
+        Func<MainForm, ContextMenuStrip> openMenu = f =>
         {
             H.Get<RoundButton>(f, "_btnDev").PerformClick();
             var strips = (List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
-            var menu = strips.Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible);
+            return strips.Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible);
+        };
+        var s = Songs("dev", 2, "D - Uno");
+        Run(new { Library = s }, (f, e) =>
+        {
+            var menu = openMenu(f);
             Assert.Equal(new[] { "✓  (Predeterminado)", "    Altavoces (Veyra stand-in)", "    Auriculares (Veyra stand-in)" }, menu.Items.Cast<ToolStripItem>().Select(i => i.Text));
             menu.Items[2].PerformClick();
             menu.Close();
             Assert.Equal(1, H.ReadConfig()["DeviceIdx"]);
         });
-        Run(null, (f, e) => Assert.Equal(1, H.Get<NAudio.Wave.WaveOutEvent>(e, "_wave").DeviceNumber));
+        Run(null, (f, e) =>
+        {
+            Assert.Equal(1, H.Get<NAudio.Wave.WaveOutEvent>(e, "_wave").DeviceNumber);
+            var menu = openMenu(f);
+            menu.Items[0].PerformClick();
+            menu.Close();
+            Assert.Equal(-1, H.ReadConfig()["DeviceIdx"]);
+            Assert.Equal(-1, H.Get<NAudio.Wave.WaveOutEvent>(e, "_wave").DeviceNumber);
+        });
+        // el dispositivo guardado ya no está: suena en el predeterminado
+        Run(new { Library = s, DeviceIdx = 5 }, (f, e) =>
+        {
+            Assert.Empty(H.Answer(() => H.Get<RoundButton>(f, "_btnPlay").PerformClick()));
+            H.Until(() => e.PositionSec > 0.5, "suena");
+            var menu = openMenu(f);
+            Assert.Equal("✓  (Predeterminado)", menu.Items[0].Text);
+            menu.Close();
+        });
     }
 
     [Fact]
