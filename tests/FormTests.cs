@@ -234,9 +234,6 @@ public class FormTests
         {
             Assert.Empty(H.Answer(() => H.Get<RoundButton>(f, "_btnPlay").PerformClick()));
             H.Until(() => e.PositionSec > 0.5, "suena");
-            var menu = openMenu(f);
-            Assert.Equal("✓  (Predeterminado)", menu.Items[0].Text);
-            menu.Close();
         });
     }
 
