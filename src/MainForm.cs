@@ -202,13 +202,13 @@ public class MainForm : Form
 
         FlowLayoutPanel pnlButtons = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, FlowDirection = FlowDirection.LeftToRight, BackColor = C_Player, Padding = new Padding(10, 2, 0, 0) };
         _btnShuf = RB("🔀", 34, 32); _btnShuf.Click += (s, e) => ToggleShuffle();
-        RoundButton b2 = RB("⏮", 34, 32); b2.Click += (s, e) => { if (_mix) { ManualNext(-1); return; } PlayRelative(-1); };
+        RoundButton bPrev = RB("⏮", 34, 32); bPrev.Click += (s, e) => { if (_mix) { ManualNext(-1); return; } PlayRelative(-1); };
         _btnPlay = RB("▶", 40, 40); _btnPlay.Accent = true; _btnPlay.Circle = true; _btnPlay.Radius = 20; _btnPlay.Font = new Font("Segoe UI Symbol", 13f, FontStyle.Bold);
         _btnPlay.Click += (s, e) => TogglePlay();
-        RoundButton b4 = RB("⏭", 34, 32); b4.Click += (s, e) => { if (_mix) { ManualNext(1); return; } PlayRelative(1); };
+        RoundButton bNext = RB("⏭", 34, 32); bNext.Click += (s, e) => { if (_mix) { ManualNext(1); return; } PlayRelative(1); };
         _btnLoop = RB("🔁", 34, 32); _btnLoop.Click += (s, e) => CycleLoop();
         _btnMix = RB("🎚 MIX", 64, 32); _btnMix.Click += (s, e) => ToggleMix(!_mix, true);
-        foreach (Control c in new Control[] { _btnShuf, b2, _btnPlay, b4, _btnLoop, _btnMix })
+        foreach (Control c in new Control[] { _btnShuf, bPrev, _btnPlay, bNext, _btnLoop, _btnMix })
         {
             c.Margin = new Padding(3, 0, 3, 0);
             pnlButtons.Controls.Add(c);
