@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Web.Script.Serialization;
 using System.Collections.Generic;
+using System.Linq;
 
 public class Playlist { public string Name { get; set; } public List<string> Songs { get; set; } public Playlist() { Songs = new List<string>(); } }
 
@@ -64,9 +65,9 @@ public class ConfigManager
                     if (c.Playlists == null) c.Playlists = new List<Playlist>();
                     if (c.Eq == null || c.Eq.Count != 10) { c.Eq = new List<double>(); for (int i = 0; i < 10; i++) c.Eq.Add(0); }
                     if (string.IsNullOrEmpty(c.Loop)) c.Loop = "off";
-                    c.Library = System.Linq.Enumerable.ToList<string>(System.Linq.Enumerable.Where<string>(c.Library, delegate(string p) { return !string.IsNullOrEmpty(p) && File.Exists(p); }));
+                    c.Library = c.Library.Where(p => !string.IsNullOrEmpty(p) && File.Exists(p)).ToList();
                     foreach (Playlist pl in c.Playlists) {
-                        if (pl.Songs != null) pl.Songs = System.Linq.Enumerable.ToList<string>(System.Linq.Enumerable.Where<string>(pl.Songs, delegate(string p) { return !string.IsNullOrEmpty(p) && File.Exists(p); }));
+                        if (pl.Songs != null) pl.Songs = pl.Songs.Where(p => !string.IsNullOrEmpty(p) && File.Exists(p)).ToList();
                     }
                     return c;
                 }
