@@ -1382,7 +1382,7 @@ public class MainForm : Form
         }
         if (layout || shot)
         {
-            System.Windows.Forms.Timer tm = new System.Windows.Forms.Timer();
+            Timer tm = new Timer();
             tm.Interval = 2100;
             tm.Tick += (s2, e2) => { tm.Stop(); if (layout) DumpLayout(); if (shot) SaveShot(); Close(); };
             tm.Start();
@@ -1392,7 +1392,7 @@ public class MainForm : Form
 
     #region CLI self-test
     bool _cliActive;
-    System.Windows.Forms.Timer _cliTmr;
+    Timer _cliTmr;
     List<string[]> _cliCmds;
     int _cliStep, _cliWait;
     void StartCli(string script)
@@ -1406,7 +1406,7 @@ public class MainForm : Form
         }
         CliLog("START view=" + _view.Count + " last=" + (_lastLoadedPath ?? "(none)"));
         _cliStep = 0; _cliWait = 0;
-        _cliTmr = new System.Windows.Forms.Timer(); _cliTmr.Interval = 100; _cliTmr.Tick += CliTick; _cliTmr.Start();
+        _cliTmr = new Timer(); _cliTmr.Interval = 100; _cliTmr.Tick += CliTick; _cliTmr.Start();
     }
     void CliLog(string msg)
     {

@@ -14,7 +14,7 @@ public class MixEngine : IDisposable {
     readonly object _sync = new object();
 
     float _volCache = 0.9f, _balCache = 0f;
-    System.Collections.Generic.Dictionary<int, float> _bandCache = new System.Collections.Generic.Dictionary<int, float>();
+    Dictionary<int, float> _bandCache = new Dictionary<int, float>();
     string _mainPath, _crossPath;
     public string MainPath { get { return _mainPath; } }
     public string CrossPath { get { return _crossPath; } }
@@ -74,8 +74,8 @@ public class MixEngine : IDisposable {
     public void SetEQBand(int band, float db) { _bandCache[band] = db; if (_eq != null) _eq.SetBand(band, db); }
 
     // Dispositivos de salida disponibles (indice = deviceNumber para WaveOutEvent)
-    public static System.Collections.Generic.List<string> GetOutputDevices() {
-        System.Collections.Generic.List<string> names = new System.Collections.Generic.List<string>();
+    public static List<string> GetOutputDevices() {
+        List<string> names = new List<string>();
         try {
             int n = WaveOut.DeviceCount;
             for (int i = 0; i < n; i++) {
@@ -86,7 +86,7 @@ public class MixEngine : IDisposable {
         return names;
     }
 
-    // Reinicia la salida en otro dispositivo. La GRAFO de audio se preserva:
+    // Reinicia la salida en otro dispositivo. El grafo de audio se preserva:
     // seguimos alimentando el mismo _vb al nuevo _wave
     public void SetOutputDevice(int deviceNumber) {
         lock (_sync) {
