@@ -1156,7 +1156,6 @@ public class MainForm : Form
         }
         else return;
         BeginMixCrossfade(target, 6.0);
-        return;
     }
 
     void FinishMixCrossfade()
@@ -1354,7 +1353,7 @@ public class MainForm : Form
                 float v = _bars[b];
                 if (v < 0.015f) continue;
                 int barH = Math.Max(2, (int)(v * (h - 6)));
-                using (SolidBrush sb = new SolidBrush(Color.FromArgb(0x1D, 0xB9, 0x54)))
+                using (SolidBrush sb = new SolidBrush(C_Accent))
                     g.FillRectangle(sb, b * bw + 1, h - barH - 2, Math.Max(1f, bw - 2), barH);
             }
         }
@@ -1449,8 +1448,7 @@ public class MainForm : Form
         try
         {
             if (string.IsNullOrEmpty(ShotSave)) return;
-            Size sz = ClientSize;
-            using (var bmp = new Bitmap(sz.Width, ClientSize.Height))
+            using (var bmp = new Bitmap(ClientSize.Width, ClientSize.Height))
             {
                 DrawToBitmap(bmp, new Rectangle(0, 0, ClientSize.Width, ClientSize.Height));
                 bmp.Save(ShotSave, System.Drawing.Imaging.ImageFormat.Png);
